@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Melvavan.Connecteur;
+using Melvavan.Gestion;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -81,6 +82,20 @@ public sealed class PortailTests : IAsyncLifetime
         Assert.Equal((added.Id, "Comptabilité", @"CORP\admin"), (connection.Id, connection.Name, connection.ModifiedBy));
         var refused = await Assert.ThrowsAsync<ConnectorApiException>(() => sync.AddAsync("paie", "full address:s:x\n"));
         Assert.Equal("conflit", refused.Code);
+    }
+
+    [Fact]
+    public async Task ConnectionsClientNeedsTheEnrolmentThenListsTheConnections()
+    {
+        File.Delete(ConnectorState.DefaultPath);
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => ConnectionsClient.RunAsync(sync => sync.ListAsync()));
+        Assert.Equal("Le connecteur n'est pas enrôlé : enrôlez-le d'abord (page Connecteur).", refused.Message);
+
+        await Enrolment.EnrolAsync(await CodeAsync(), Address);
+        await ConnectionsClient.RunAsync(sync => sync.AddAsync("Compta", "full address:s:compta.corp\n"));
+
+        var connection = Assert.Single(await ConnectionsClient.RunAsync(sync => sync.ListAsync()));
+        Assert.Equal(($@"{Environment.UserDomainName}\{Environment.UserName}", "Compta"), (connection.ModifiedBy, connection.Name));
     }
 
     private async Task<string> CodeAsync() =>

@@ -42,3 +42,39 @@ public sealed record RemoteDesktopState
     /// <summary>Empreinte du certificat lié à RDP-Tcp.</summary>
     public required string? CertificateThumbprint { get; init; }
 }
+
+/// <summary>Lecture de l'état du Bureau à distance dans le registre.</summary>
+internal static class RemoteDesktop
+{
+    private const string Server = @"SYSTEM\CurrentControlSet\Control\Terminal Server";
+    private const string Listener = Server + @"\WinStations\RDP-Tcp";
+    private const string Policies = @"SOFTWARE\Policies\Microsoft\Windows NT\Terminal Services";
+
+    /// <summary>Valeurs du poste (Terminal Server, RDP-Tcp) et valeurs de stratégie, lues séparément.</summary>
+    public static RemoteDesktopState Read()
+    {
+        using var server = Registry.LocalMachine.OpenSubKey(Server);
+        using var listener = Registry.LocalMachine.OpenSubKey(Listener);
+        using var policy = Registry.LocalMachine.OpenSubKey(Policies);
+
+        // fDenyTSConnections is a negative flag: 1 means remote access is refused.
+        PolicyValue<bool> Flag(RegistryKey? local, string name, bool whenSet) =>
+            new((Number(local, name) == 1) == whenSet, Number(policy, name) is { } set ? (set == 1) == whenSet : null);
+        // The limits are kept in milliseconds.
+        PolicyValue<int> Minutes(string name) => new((Number(listener, name) ?? 0) / 60000, Number(policy, name) / 60000);
+
+        return new RemoteDesktopState
+        {
+            Enabled = Flag(server, "fDenyTSConnections", whenSet: false),
+            Nla = Flag(listener, "UserAuthentication", whenSet: true),
+            SingleSession = Flag(server, "fSingleSessionPerUser", whenSet: true),
+            IdleLimit = Minutes("MaxIdleTime"),
+            DisconnectedLimit = Minutes("MaxDisconnectionTime"),
+            SessionLimit = Minutes("MaxConnectionTime"),
+            Port = Number(listener, "PortNumber") ?? 3389,
+            CertificateThumbprint = listener?.GetValue("SSLCertificateSHA1Hash") is byte[] hash ? Convert.ToHexString(hash) : null,
+        };
+    }
+
+    private static int? Number(RegistryKey? key, string name) => key?.GetValue(name) is int value ? value : null;
+}

@@ -10,4 +10,6 @@ public sealed record LocalScope
     [JsonPropertyName("portee")] public AdScope Scope { get; init; } = new();
 
     public static LocalScope? Load(string path) => JsonFile.Load<LocalScope>(path);
+
+    public void Save(string path) => JsonFile.Save(path, this);
 }

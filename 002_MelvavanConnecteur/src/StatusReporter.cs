@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace Melvavan.Connecteur;
 
 /// <summary>Tient le compte rendu du service et l'écrit dans son fichier à chaque changement.</summary>
@@ -28,6 +30,10 @@ public sealed class StatusReporter
         Counts = new Dictionary<string, int>(status.Counts) { [result] = status.Counts.GetValueOrDefault(result) + 1 },
     });
 
-    /// <summary>Le dernier compte rendu publié, null si le service ne l'a pas encore écrit.</summary>
-    public static ConnectorStatus? Load() => JsonFile.Load<ConnectorStatus>(DefaultPath);
+    /// <summary>Le dernier compte rendu publié, null s'il est absent ou illisible (dossier réservé aux administrateurs).</summary>
+    public static ConnectorStatus? Load()
+    {
+        try { return JsonFile.Load<ConnectorStatus>(DefaultPath); }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException) { return null; }
+    }
 }
