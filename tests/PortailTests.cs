@@ -7,7 +7,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Melvavan.Tests;
 
-/// <summary>The connector against the server stand-in, started on a free loopback port.</summary>
+// The connector against the server stand-in, started on a free loopback port.
 [Collection(ConnectorFolderCollection.Name)]
 public sealed class PortailTests : IAsyncLifetime
 {

@@ -128,7 +128,7 @@ public sealed class RequestProcessorTests : IDisposable
         return new PendingRequest { Id = "d-1", User = @"corp\ALICE", Envelope = Convert.ToBase64String(envelope) };
     }
 
-    /// <summary>Stands for Active Directory: one known account, and a fixed search result.</summary>
+    // Stands for Active Directory: one known account, and a fixed search result.
     private sealed class TestDirectory : IDirectory, IDirectorySearch
     {
         public DirectoryAnswer Answer { get; set; } =

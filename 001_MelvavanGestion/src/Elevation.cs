@@ -7,7 +7,7 @@ namespace Melvavan.Gestion;
 /// <summary>Élévation (contrôle de compte d'utilisateur) de ce programme.</summary>
 internal static class Elevation
 {
-    /// <summary>ERROR_CANCELLED: the user refused the prompt.</summary>
+    // ERROR_CANCELLED: the user refused the prompt.
     private const int Cancelled = 1223;
 
     public static bool IsElevated

@@ -8,7 +8,7 @@ namespace Melvavan.Gestion;
 /// <summary>Page Journal : la fin du journal fichier du connecteur.</summary>
 public partial class JournalTab : UserControl
 {
-    /// <summary>The log is never cut, so only its last bytes are shown.</summary>
+    // The log is never cut, so only its last bytes are shown.
     private const int Tail = 64 * 1024;
 
     public JournalTab()

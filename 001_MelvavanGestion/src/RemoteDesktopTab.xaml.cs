@@ -6,7 +6,7 @@ namespace Melvavan.Gestion;
 /// <summary>Page Bureau à distance : réglages de l'hôte et sessions ouvertes.</summary>
 public partial class RemoteDesktopTab : UserControl
 {
-    /// <summary>Empty: the WTS calls then act on this host.</summary>
+    // Empty: the WTS calls then act on this host.
     private const string ThisHost = "";
 
     private IReadOnlyList<RdsSession> _sessions = [];

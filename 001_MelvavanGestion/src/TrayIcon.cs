@@ -9,7 +9,7 @@ namespace Melvavan.Gestion;
 /// <summary>Icône de notification : état du connecteur et menu d'administration.</summary>
 internal sealed class TrayIcon : IDisposable
 {
-    /// <summary>NotifyIcon.Text takes at most 127 characters.</summary>
+    // NotifyIcon.Text takes at most 127 characters.
     private const int TextLimit = 127;
 
     private readonly Forms.NotifyIcon _icon = new() { Icon = System.Drawing.SystemIcons.Application, Visible = true };

@@ -13,7 +13,7 @@ public sealed class RequestProcessor(string connector, ConnectorKeys keys, IDire
     private static readonly TimeSpan Skew = TimeSpan.FromMinutes(5);
     private static readonly TimeSpan NonceLife = TimeSpan.FromMinutes(10);
 
-    /// <summary>Nonces seen, with when they were seen; older than NonceLife they are forgotten.</summary>
+    // Nonces seen, with when they were seen; older than NonceLife they are forgotten.
     private readonly Dictionary<string, DateTimeOffset> _nonces = [];
 
     /// <summary>Vérifie le mot de passe de l'enveloppe ; un refus de l'annuaire est répondu tel quel.</summary>
