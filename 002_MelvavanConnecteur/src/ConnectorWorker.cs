@@ -228,7 +228,8 @@ public sealed partial class ConnectorWorker : BackgroundService
             _status.Count("refusee");
             return;
         }
-        catch (Exception exception) when (exception is LdapException or InvalidOperationException)
+        catch (Exception exception) when (exception is LdapException or DirectoryOperationException
+            or InvalidOperationException)
         {
             // Un seul cas est transitoire : l'Active Directory local n'a pas
             // répondu. Tout le reste est permanent. Ne pas transmettre comme

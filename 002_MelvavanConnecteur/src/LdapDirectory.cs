@@ -78,6 +78,11 @@ public sealed class LdapDirectory : IDirectory, IDirectorySearch
         var entry = Search(connection, root,
             $"(&(objectCategory=person){filter})",
             SearchScope.Subtree, "objectGUID", "objectSid", "displayName", "userAccountControl");
+        // Verify's bind already fails for a disabled account; Lookup has no bind of the user and
+        // reads the flag instead.
+        if (int.TryParse(Text(entry, "userAccountControl"), System.Globalization.NumberStyles.Integer,
+                System.Globalization.CultureInfo.InvariantCulture, out var control) && (control & AccountDisabled) != 0)
+            return new DirectoryAnswer(DirectoryRefusals.Disabled, string.Empty, user, string.Empty, Array.Empty<string>());
         var identifier = new Guid(Bytes(entry, "objectGUID"));
         // The answer's User is the translated domain\name when the SID maps, otherwise the name as
         // supplied.
