@@ -86,10 +86,10 @@ public sealed class LdapDirectory : IDirectory, IDirectorySearch
         var identifier = new Guid(Bytes(entry, "objectGUID"));
         // The answer's User is the translated domain\name when the SID maps, otherwise the name as
         // supplied.
-        var previous2000 = Translate(Bytes(entry, "objectSid")) ?? user;
-        var display = Text(entry, "displayName") ?? previous2000;
+        var accountName = Translate(Bytes(entry, "objectSid")) ?? user;
+        var display = Text(entry, "displayName") ?? accountName;
         var groups = Groups(connection, entry.DistinguishedName);
-        return new DirectoryAnswer("valide", identifier.ToString("D"), previous2000, display, groups, entry.DistinguishedName);
+        return new DirectoryAnswer("valide", identifier.ToString("D"), accountName, display, groups, entry.DistinguishedName);
     }
 
     /// <summary>
@@ -119,9 +119,9 @@ public sealed class LdapDirectory : IDirectory, IDirectorySearch
         var found = new List<FoundAccount>();
         foreach (SearchResultEntry entry in response.Entries)
         {
-            var sid = Translate(Bytes(entry, "objectSid"));
+            var accountName = Translate(Bytes(entry, "objectSid"));
             // Accounts whose SID cannot be translated to a domain\name are skipped entirely.
-            if (sid is null) continue;
+            if (accountName is null) continue;
             // A missing or unparsable userAccountControl counts as 0, so the account is reported
             // as enabled.
             var control = int.TryParse(Text(entry, "userAccountControl"),
@@ -129,8 +129,8 @@ public sealed class LdapDirectory : IDirectory, IDirectorySearch
                                        System.Globalization.CultureInfo.InvariantCulture,
                                        out var value) ? value : 0;
             found.Add(new FoundAccount(
-                new DirectoryAccount { Identifier = new Guid(Bytes(entry, "objectGUID")).ToString("D"), User = sid,
-                                       DisplayName = Text(entry, "displayName") ?? sid, Disabled = (control & AccountDisabled) != 0 },
+                new DirectoryAccount { Identifier = new Guid(Bytes(entry, "objectGUID")).ToString("D"), User = accountName,
+                                       DisplayName = Text(entry, "displayName") ?? accountName, Disabled = (control & AccountDisabled) != 0 },
                 entry.DistinguishedName,
                 withGroups ? Groups(connection, entry.DistinguishedName) : new List<string>()));
         }
@@ -140,14 +140,14 @@ public sealed class LdapDirectory : IDirectory, IDirectorySearch
     /// <summary>
     /// tokenGroups est l'appartenance effective au jeton, emboîtements de groupes compris
     /// — la liste qu'Active Directory prend lui-même pour décider. Chacun est résolu vers
-    /// l'identifiant 2000 ; ceux que le connecteur ne sait pas résoudre sont écartés.
+    /// son nom domaine\nom ; ceux que le connecteur ne sait pas résoudre sont écartés.
     /// </summary>
     private static List<string> Groups(LdapConnection connection, string dn)
     {
-        var attribute = Search(connection, dn, "(objectClass=*)", SearchScope.Base, "tokenGroups");
+        var entry = Search(connection, dn, "(objectClass=*)", SearchScope.Base, "tokenGroups");
         var groups = new List<string>();
-        if (attribute.Attributes.Contains("tokenGroups"))
-            foreach (byte[] sid in attribute.Attributes["tokenGroups"].GetValues(typeof(byte[])).Cast<byte[]>())
+        if (entry.Attributes.Contains("tokenGroups"))
+            foreach (byte[] sid in entry.Attributes["tokenGroups"].GetValues(typeof(byte[])))
             {
                 var identifier = Translate(sid);
                 if (identifier is not null) groups.Add(identifier);
