@@ -8,7 +8,7 @@ namespace Melvavan.Gestion;
 public partial class App : Application
 {
     private TrayIcon? _tray;
-    private Mutex? _single;
+    private Mutex? _singleInstance;
 
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -29,9 +29,9 @@ public partial class App : Application
         }
 
         // The mutex is kept in a field until exit; while it lives, a second launch in the same
-        // session sees creation false and shuts down.
-        _single = new Mutex(initiallyOwned: true, @"Local\MelvavanGestion.Icone", out bool creation);
-        if (!AdminSessions.CurrentIsAdministrator() || !creation)
+        // session sees createdNew false and shuts down.
+        _singleInstance = new Mutex(initiallyOwned: true, @"Local\MelvavanGestion.Icone", out bool createdNew);
+        if (!AdminSessions.CurrentIsAdministrator() || !createdNew)
         {
             Shutdown();
             return;
@@ -43,7 +43,7 @@ public partial class App : Application
     protected override void OnExit(ExitEventArgs e)
     {
         _tray?.Dispose();
-        _single?.Dispose();
+        _singleInstance?.Dispose();
         base.OnExit(e);
     }
 
