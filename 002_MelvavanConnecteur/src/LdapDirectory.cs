@@ -80,8 +80,7 @@ public sealed class LdapDirectory : IDirectory, IDirectorySearch
             SearchScope.Subtree, "objectGUID", "objectSid", "displayName", "userAccountControl");
         // Verify's bind already fails for a disabled account; Lookup has no bind of the user and
         // reads the flag instead.
-        if (int.TryParse(Text(entry, "userAccountControl"), System.Globalization.NumberStyles.Integer,
-                System.Globalization.CultureInfo.InvariantCulture, out var control) && (control & AccountDisabled) != 0)
+        if (IsDisabled(entry))
             return new DirectoryAnswer(DirectoryRefusals.Disabled, string.Empty, user, string.Empty, Array.Empty<string>());
         var identifier = new Guid(Bytes(entry, "objectGUID"));
         // The answer's User is the translated domain\name when the SID maps, otherwise the name as
@@ -122,15 +121,9 @@ public sealed class LdapDirectory : IDirectory, IDirectorySearch
             var accountName = Translate(Bytes(entry, "objectSid"));
             // Accounts whose SID cannot be translated to a domain\name are skipped entirely.
             if (accountName is null) continue;
-            // A missing or unparsable userAccountControl counts as 0, so the account is reported
-            // as enabled.
-            var control = int.TryParse(Text(entry, "userAccountControl"),
-                                       System.Globalization.NumberStyles.Integer,
-                                       System.Globalization.CultureInfo.InvariantCulture,
-                                       out var value) ? value : 0;
             found.Add(new FoundAccount(
                 new DirectoryAccount { Identifier = new Guid(Bytes(entry, "objectGUID")).ToString("D"), User = accountName,
-                                       DisplayName = Text(entry, "displayName") ?? accountName, Disabled = (control & AccountDisabled) != 0 },
+                                       DisplayName = Text(entry, "displayName") ?? accountName, Disabled = IsDisabled(entry) },
                 entry.DistinguishedName,
                 withGroups ? Groups(connection, entry.DistinguishedName) : new List<string>()));
         }
@@ -160,6 +153,14 @@ public sealed class LdapDirectory : IDirectory, IDirectorySearch
     /// </summary>
     internal static byte[] Bytes(SearchResultEntry entry, string attribute) =>
         (byte[])entry.Attributes[attribute].GetValues(typeof(byte[]))[0];
+
+    /// <summary>
+    /// Compte désactivé selon userAccountControl ; absent ou illisible, il vaut 0 et le compte
+    /// est tenu pour actif.
+    /// </summary>
+    private static bool IsDisabled(SearchResultEntry entry) =>
+        int.TryParse(Text(entry, "userAccountControl"), System.Globalization.NumberStyles.Integer,
+            System.Globalization.CultureInfo.InvariantCulture, out var control) && (control & AccountDisabled) != 0;
 
     internal static string? Text(SearchResultEntry entry, string attribute)
     {
